@@ -312,6 +312,8 @@ namespace XPerfSharedExtensions.SessionInfo
             if (sessionsInProgress.TryGetValue(sessionInfoData.SessionGuid, out var openSession))
             {
                 sessionInfoData.StartTime = openSession.StartTime;
+                sessionInfoData.StartThread = openSession.StartThread;
+                sessionInfoData.StartProcessDataCPtr = openSession.StartProcessDataCPtr;
                 sessionsInProgress.Remove(sessionInfoData.SessionGuid);
             }
             else
@@ -344,6 +346,8 @@ namespace XPerfSharedExtensions.SessionInfo
             if (sessionsInProgress.TryGetValue(sessionInfoData.SessionGuid, out var openSession))
             {
                 sessionInfoData.StartTime = openSession.StartTime;
+                sessionInfoData.StartThread = openSession.StartThread;
+                sessionInfoData.StartProcessDataCPtr = openSession.StartProcessDataCPtr;
             }
             else
             {

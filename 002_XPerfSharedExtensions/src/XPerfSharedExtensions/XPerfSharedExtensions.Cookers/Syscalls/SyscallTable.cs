@@ -15,6 +15,7 @@ namespace XPerfSharedExtensions.Syscalls
 {
     [PrebuiltConfigurationsEmbeddedResource(
         "XPerfSharedExtensions.Resources.SysCallsPrebuiltConfigurations.json")]
+    [Table]
     public class SyscallTable
     {
         public static TableDescriptor TableDescriptor = new TableDescriptor(
