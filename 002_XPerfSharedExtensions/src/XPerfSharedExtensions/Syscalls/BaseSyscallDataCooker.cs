@@ -68,7 +68,7 @@ namespace XPerfSharedExtensions.Syscalls
                     this.syscallsInProgress.TryGetValue(threadId, out var _);
 
                     var result = this.ParseEnterEvent(cursor, bufferSize, buffer, out ulong syscallAddress);
-                    if (ErrorHandler.Failed(result)) return result;
+                    if (result != 0) return result;
 
                     this.syscallsInProgress[threadId] = new SyscallStart
                     {
@@ -79,7 +79,7 @@ namespace XPerfSharedExtensions.Syscalls
 
                 case PerfInfoExitId:
                     result = this.ParseExitEvent(cursor, bufferSize, buffer, out uint resultCode);
-                    if (ErrorHandler.Failed(result)) return result;
+                    if (result != 0) return result;
 
                     var threadId2 = this.GetThreadId(ref eventRecord);
                     if (this.syscallsInProgress.TryGetValue(threadId2, out var syscall))
