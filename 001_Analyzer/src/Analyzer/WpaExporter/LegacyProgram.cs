@@ -131,7 +131,7 @@ namespace Microsoft.Performance.Analyzer
                 }
             }
 
-            var outputFormat = OutputFormat.CSV;
+            var outputFormat = OutputFormat.Csv;
 
             if( !helpMode )
             {
@@ -141,11 +141,11 @@ namespace Microsoft.Performance.Analyzer
 
                     if( format.Equals( "csv", StringComparison.OrdinalIgnoreCase ) )
                     {
-                        outputFormat = OutputFormat.CSV;
+                        outputFormat = OutputFormat.Csv;
                     }
                     else if( format.Equals( "xml", StringComparison.OrdinalIgnoreCase ) )
                     {
-                        outputFormat = OutputFormat.XML;
+                        outputFormat = OutputFormat.Xml;
                     }
                     else
                     {
@@ -288,6 +288,10 @@ namespace Microsoft.Performance.Analyzer
                     corpusDataSources = profilesAndSourceOptions
                         .SelectMany( x => x.Item2 )
                         .ToArray();
+
+                    dataToExport.AddRange( corpusDataSources
+                        .Where( x => x.ExtensionOptions.ContainsKey( WpaExporterOptions.Ids.MetadataTables ) )
+                        .Select( x => new SysConfigExportData( pluginLoader.ProcessingSources, x.AsEnumerableSingleton(), x.ExtensionOptions[WpaExporterOptions.Ids.MetadataTables] ) ) );
                 }
                 catch( ExporterException ex )
                 {
@@ -434,14 +438,14 @@ namespace Microsoft.Performance.Analyzer
             controller.SetDataSourcesToLoad( controllerDataSources );
 
             ExportOutputOptions outputOptions;
-            if( outputFormat == OutputFormat.CSV )
+            if( outputFormat == OutputFormat.Csv )
             {
                 outputOptions = new CsvOutputOptions
                 {
                     Delimiter = outputColumnDelimiterChar,
                 };
             }
-            else if( outputFormat == OutputFormat.XML )
+            else if( outputFormat == OutputFormat.Xml )
             {
                 outputOptions = new XmlOutputOptions();
             }

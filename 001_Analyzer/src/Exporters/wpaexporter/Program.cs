@@ -41,6 +41,16 @@ namespace Microsoft.Performance.Analyzer
         throw new ExporterException( ErrorType.IllegalState, "Unable to load XPerf" );
       }
 
+      if( ParseCommandLine( args, pluginLoader, out var parsedCommandLine ) )
+      {
+        if( parsedCommandLine != null )
+        {
+          await RunProcessingSourceAsync( parsedCommandLine, pluginLoader );
+        }
+
+        return 0;
+      }
+
       Console.Error.WriteLine( "Attempting to use legacy parser." );
 
       var legacyProgram = new LegacyProgram();
@@ -448,9 +458,7 @@ namespace Microsoft.Performance.Analyzer
 
       try
       {
-        await program.RunAsync( args );
-
-        return 0;
+        return await program.RunAsync( args );
       }
       catch( ExporterException ex )
       {
