@@ -33,6 +33,16 @@ namespace XPerfCustomDataExtensions
             EnableUnifiedMetadata,
         }
     }
+
+    /// <summary>Points in an opened XPerf trace, for zooming to marks and regions.</summary>
+    public interface IXPerfTimeline
+    {
+        /// <summary>The first mark with this name at or after <paramref name="notBefore"/>.</summary>
+        Timestamp? FindMark(string name, Timestamp notBefore);
+
+        /// <summary>The first event of the provider with this id at or after <paramref name="notBefore"/>.</summary>
+        Timestamp? FindEvent(Guid provider, ushort id, Timestamp notBefore);
+    }
 }
 
 namespace XPerfCustomDataSource
@@ -94,7 +104,7 @@ namespace XPerfCustomDataSource
                 this.tables);
     }
 
-    internal sealed class XPerfProcessor : ICustomDataProcessor
+    internal sealed class XPerfProcessor : ICustomDataProcessor, IXPerfTimeline
     {
         private readonly string path;
         private readonly XPerfOptions.Ids[] options;
@@ -113,6 +123,12 @@ namespace XPerfCustomDataSource
         public TimeRange TraceTimeRange => new TimeRange(Timestamp.Zero, this.trace.End);
 
         public Task ProcessAsync(CancellationToken cancellationToken) => Task.Run(this.Process, cancellationToken);
+
+        public Timestamp? FindMark(string name, Timestamp notBefore) =>
+            this.trace.Marks.Where(m => m.Name == name && m.Time >= notBefore).Select(m => (Timestamp?)m.Time).FirstOrDefault();
+
+        public Timestamp? FindEvent(Guid provider, ushort id, Timestamp notBefore) =>
+            this.trace.Events.Where(e => e.Provider == provider && e.Id == id && e.Time >= notBefore).Select(e => (Timestamp?)e.Time).FirstOrDefault();
 
         public T QueryOutput<T>(DataOutputPath outputPath)
         {

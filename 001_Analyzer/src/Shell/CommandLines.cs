@@ -131,6 +131,10 @@ namespace Microsoft.Performance.Shell.CommandLines
                 public static readonly object Unified = new object();
                 public static readonly object Profile = new object();
                 public static readonly object Help = new object();
+                public static readonly object Slot = new object();
+                public static readonly object Range = new object();
+                public static readonly object Marks = new object();
+                public static readonly object Region = new object();
             }
 
             public static readonly Option InputFile = new Option( Ids.InputFile, "-i", 1, int.MaxValue, "<trace> [trace options]    A trace to open; repeatable." );
@@ -142,7 +146,13 @@ namespace Microsoft.Performance.Shell.CommandLines
             /// <summary>
             ///     The program's options for a trace, beside its processing source's.
             /// </summary>
-            public static readonly Option[] TraceOptions = Array.Empty<Option>();
+            public static readonly Option[] TraceOptions =
+            {
+                new Option( Ids.Slot, "-slot", 1, 1, "<m>    Assigns the trace to profile slot m, where m is an integer." ),
+                new Option( Ids.Range, "-range", 2, 2, "<T1 T2>    Zoom to time range [T1,T2], in ns unless a unit (ns, us, ms, s) follows." ),
+                new Option( Ids.Marks, "-marks", 2, 2, "<name1> <name2>    Zoom from the first mark to the second mark." ),
+                new Option( Ids.Region, "-region", 1, 1, "<name>    Zoom to a region of the profile's regions file." ),
+            };
         }
 
         /// <summary>

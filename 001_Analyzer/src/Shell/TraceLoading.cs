@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.Performance.Events;
+using Microsoft.Performance.SDK;
 using Microsoft.Performance.SDK.Processing;
 using Microsoft.Performance.SDK.Runtime;
 using Microsoft.Performance.Shell.CommandLines;
@@ -97,7 +99,33 @@ namespace Microsoft.Performance.Shell.TraceLoading
                 }
             }
 
+            if( extensionOptions.TryGetValue( CommandLine.MainOptions.Ids.Slot, out var slot )
+                && ( !int.TryParse( slot[0], NumberStyles.None, CultureInfo.InvariantCulture, out var slotNumber ) || slotNumber < 1 ) )
+            {
+                throw new CommandLineException( $"-slot: `{slot[0]}' is no slot number (1, 2, ...)." );
+            }
+
+            if( extensionOptions.TryGetValue( CommandLine.MainOptions.Ids.Range, out var range ) && ParseTime( range[1] ) < ParseTime( range[0] ) )
+            {
+                throw new CommandLineException( $"-range: {range[1]} is before {range[0]}." );
+            }
+
             return new DataSourceWithOptions( dataSource, processorOptions, extensionOptions );
+        }
+
+        /// <summary>
+        ///     A time of <c>-range</c>: a number, in nanoseconds unless a unit (ns, us, ms, s) follows.
+        /// </summary>
+        public static Timestamp ParseTime( string text )
+        {
+            var unit = new[] { ("ns", 1m), ("us", 1e3m), ("ms", 1e6m), ("s", 1e9m) }.FirstOrDefault( x => text.EndsWith( x.Item1, StringComparison.OrdinalIgnoreCase ) );
+            var number = unit.Item1 == null ? text : text.Substring( 0, text.Length - unit.Item1.Length );
+            if( !decimal.TryParse( number, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value ) )
+            {
+                throw new CommandLineException( $"-range: `{text}' is no time (a number, then ns, us, ms or s)." );
+            }
+
+            return new Timestamp( (long)( value * ( unit.Item2 == 0 ? 1 : unit.Item2 ) ) );
         }
     }
 }

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
 using Microsoft.Performance.Collections;
 using Microsoft.Performance.Events;
 using Microsoft.Performance.SDK;
@@ -12,6 +14,8 @@ using Microsoft.Performance.SDK.Processing;
 using Microsoft.Performance.SDK.Runtime;
 using Microsoft.Performance.Shell;
 using Microsoft.Performance.Shell.Bridge;
+using Microsoft.Performance.Shell.CommandLines;
+using Microsoft.Performance.Shell.TraceLoading;
 using XPerfCustomDataExtensions;
 
 namespace Microsoft.Performance.Exporter
@@ -116,9 +120,10 @@ namespace Microsoft.Performance.Exporter
                 ?? throw new ExporterException( ErrorType.UserError, $"No processing source supports {dataSource}." );
 
         /// <summary>
-        ///     Builds the table of an opened trace, its visible domain set; null when its processing source has no such table.
+        ///     Builds the table of an opened trace with this visible domain (the trace's time range when null);
+        ///     null when its processing source has no such table.
         /// </summary>
-        internal (TableDescriptor Descriptor, TableBuilder Table)? BuildTable( DataSourceWithOptions dataSource, Guid table )
+        internal (TableDescriptor Descriptor, TableBuilder Table)? BuildTable( DataSourceWithOptions dataSource, Guid table, TimeRange? visibleDomain )
         {
             var (source, processor) = this.opened[dataSource];
             var descriptor = source.Instance.DataTables.FirstOrDefault( x => x.Guid == table );
@@ -127,9 +132,67 @@ namespace Microsoft.Performance.Exporter
                 return null;
             }
 
-            var builder = new TableBuilder( processor.TraceTimeRange );
+            var builder = new TableBuilder( visibleDomain ?? processor.TraceTimeRange );
             processor.BuildTable( descriptor, builder );
             return (descriptor, builder);
+        }
+
+        /// <summary>
+        ///     The zoom of the trace's -range, -marks or -region (a region of <paramref name="regionsPath"/>), else its time range.
+        /// </summary>
+        internal TimeRange GetVisibleDomain( DataSourceWithOptions dataSource, string regionsPath )
+        {
+            var processor = this.opened[dataSource].Processor;
+            var options = dataSource.ExtensionOptions;
+            if( options.TryGetValue( CommandLine.MainOptions.Ids.Range, out var range ) )
+            {
+                return new TimeRange( ParsingUtils.ParseTime( range[0] ), ParsingUtils.ParseTime( range[1] ) );
+            }
+
+            var hasMarks = options.TryGetValue( CommandLine.MainOptions.Ids.Marks, out var marks );
+            var hasRegion = options.TryGetValue( CommandLine.MainOptions.Ids.Region, out var region );
+            if( !hasMarks && !hasRegion )
+            {
+                return processor.TraceTimeRange;
+            }
+
+            var timeline = processor as IXPerfTimeline
+                ?? throw new ExporterException( ErrorType.UserError, $"{dataSource} can't be zoomed to marks or regions." );
+            if( hasMarks )
+            {
+                var start = timeline.FindMark( marks[0], Timestamp.MinValue )
+                    ?? throw new ExporterException( ErrorType.UserError, $"{dataSource} has no mark `{marks[0]}'." );
+                return new TimeRange( start, timeline.FindMark( marks[1], start )
+                    ?? throw new ExporterException( ErrorType.UserError, $"{dataSource} has no mark `{marks[1]}' after `{marks[0]}'." ) );
+            }
+
+            XElement definition;
+            try
+            {
+                definition = XDocument.Load( regionsPath ?? throw new IOException( "The profile names no regions file." ) )
+                    .Descendants( "Region" ).FirstOrDefault( x => (string)x.Attribute( "Name" ) == region[0] )
+                    ?? throw new ExporterException( ErrorType.UserError, $"{regionsPath} has no region `{region[0]}'." );
+            }
+            catch( Exception ex ) when( ex is IOException || ex is XmlException || ex is UnauthorizedAccessException )
+            {
+                throw new ExporterException( ErrorType.UserError, $"-region {region[0]}: {ex.Message}" );
+            }
+
+            Timestamp? Find( string name, Timestamp notBefore )
+            {
+                var element = definition.Element( name );
+                if( !Guid.TryParse( (string)element?.Attribute( "Provider" ), out var provider ) || !ushort.TryParse( (string)element.Attribute( "Id" ), out var id ) )
+                {
+                    throw new ExporterException( ErrorType.UserError, $"Region `{region[0]}' has no {name} with a Provider and an Id." );
+                }
+
+                return timeline.FindEvent( provider, id, notBefore );
+            }
+
+            var regionStart = Find( "Start", Timestamp.MinValue )
+                ?? throw new ExporterException( ErrorType.UserError, $"{dataSource} has no start event of region `{region[0]}'." );
+            return new TimeRange( regionStart, Find( "Stop", regionStart )
+                ?? throw new ExporterException( ErrorType.UserError, $"{dataSource} has no stop event of region `{region[0]}' after its start." ) );
         }
     }
 

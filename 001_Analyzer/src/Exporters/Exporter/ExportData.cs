@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -8,6 +9,7 @@ using Microsoft.Performance.Events;
 using Microsoft.Performance.SDK.Processing;
 using Microsoft.Performance.SDK.Runtime;
 using Microsoft.Performance.Shell;
+using Microsoft.Performance.Shell.CommandLines;
 
 namespace Microsoft.Performance.Exporter
 {
@@ -69,6 +71,7 @@ namespace Microsoft.Performance.Exporter
     {
         private readonly string profilePath;
         private readonly ProfileTable[] tables;
+        private readonly string regionsPath;
         private readonly Dictionary<DataSourceWithOptions, int> slots = new Dictionary<DataSourceWithOptions, int>();
 
         /// <exception cref="ExporterException">The profile can't be read.</exception>
@@ -78,17 +81,34 @@ namespace Microsoft.Performance.Exporter
             this.profilePath = profilePath;
             try
             {
-                this.tables = XDocument.Load( profilePath ).Descendants( "Table" ).Select( ProfileTable.Parse ).ToArray();
+                var profile = XDocument.Load( profilePath );
+                this.tables = profile.Descendants( "Table" ).Select( ProfileTable.Parse ).ToArray();
+                var regions = profile.Descendants( "Regions" ).Select( x => (string)x.Attribute( "Path" ) ).FirstOrDefault( x => x != null );
+                this.regionsPath = regions == null ? null : Path.GetFullPath( regions, Path.GetDirectoryName( Path.GetFullPath( profilePath ) ) );
             }
             catch( Exception ex ) when( ex is IOException || ex is XmlException || ex is FormatException || ex is UnauthorizedAccessException )
             {
                 throw new ExporterException( ErrorType.BadProfile, ex.Message );
             }
 
-            var slot = 1;
+            // Traces given a slot take it; the others fill the free slots in order.
             foreach( var dataSource in this.DataSourcesWithOptions )
             {
-                this.slots[dataSource] = slot++;
+                if( dataSource.ExtensionOptions.TryGetValue( CommandLine.MainOptions.Ids.Slot, out var slot ) )
+                {
+                    this.slots[dataSource] = int.Parse( slot[0], CultureInfo.InvariantCulture );
+                }
+            }
+
+            var next = 1;
+            foreach( var dataSource in this.DataSourcesWithOptions.Where( x => !this.slots.ContainsKey( x ) ) )
+            {
+                while( this.slots.ContainsValue( next ) )
+                {
+                    next++;
+                }
+
+                this.slots[dataSource] = next++;
             }
         }
 
@@ -101,7 +121,7 @@ namespace Microsoft.Performance.Exporter
             {
                 foreach( var dataSource in this.DataSourcesFor( table ) )
                 {
-                    var built = controller.BuildTable( dataSource, table.Guid );
+                    var built = controller.BuildTable( dataSource, table.Guid, controller.GetVisibleDomain( dataSource, this.regionsPath ) );
                     if( built == null )
                     {
                         WpaEvents.Log.LogErrorAndWriteToConsole( ErrorType.BadProfile, $"{dataSource} has no table {table.Guid} of {this.profilePath}; passed over." );
@@ -211,7 +231,7 @@ namespace Microsoft.Performance.Exporter
             {
                 foreach( var name in this.tableNames )
                 {
-                    var (descriptor, table) = controller.BuildTable( dataSource, this.FindTable( dataSource, name ).Guid ).Value;
+                    var (descriptor, table) = controller.BuildTable( dataSource, this.FindTable( dataSource, name ).Guid, null ).Value;
                     Write( outputOptions, dataSource, controller.DataSourceCount > 1, descriptor.Name, descriptor, table, table.Columns );
                 }
             }
