@@ -118,14 +118,14 @@ namespace Microsoft.Performance.Shell.TraceLoading
         /// </summary>
         public static Timestamp ParseTime( string text )
         {
-            var unit = new[] { ("ns", 1m), ("us", 1e3m), ("ms", 1e6m), ("s", 1e9m) }.FirstOrDefault( x => text.EndsWith( x.Item1, StringComparison.OrdinalIgnoreCase ) );
-            var number = unit.Item1 == null ? text : text.Substring( 0, text.Length - unit.Item1.Length );
-            if( !decimal.TryParse( number, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value ) )
+            var (unit, nanoseconds) = new[] { ("ns", 1m), ("us", 1e3m), ("ms", 1e6m), ("s", 1e9m) }
+                .FirstOrDefault( x => text.EndsWith( x.Item1, StringComparison.OrdinalIgnoreCase ), ("", 1m) );
+            if( !decimal.TryParse( text.Substring( 0, text.Length - unit.Length ), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value ) )
             {
                 throw new CommandLineException( $"-range: `{text}' is no time (a number, then ns, us, ms or s)." );
             }
 
-            return new Timestamp( (long)( value * ( unit.Item2 == 0 ? 1 : unit.Item2 ) ) );
+            return new Timestamp( (long)( value * nanoseconds ) );
         }
     }
 }
