@@ -60,8 +60,6 @@ namespace Microsoft.Performance.SDK.Processing
         {
             this.Guid = guid;
             this.Name = name;
-            this.Description = description;
-            this.Category = category;
             this.IsMetadataTable = isMetadataTable;
             this.RequiredDataCookers = requiredDataCookers?.ToArray() ?? Array.Empty<DataCookerPath>();
         }
@@ -69,10 +67,6 @@ namespace Microsoft.Performance.SDK.Processing
         public Guid Guid { get; }
 
         public string Name { get; }
-
-        public string Description { get; }
-
-        public string Category { get; }
 
         public bool IsMetadataTable { get; }
 

@@ -4,7 +4,7 @@ using System;
 namespace Microsoft.Performance.SDK
 {
     /// <summary>A point in a trace, in nanoseconds from the trace start.</summary>
-    public readonly struct Timestamp : IEquatable<Timestamp>, IComparable<Timestamp>
+    public readonly struct Timestamp : IEquatable<Timestamp>
     {
         public static readonly Timestamp Zero = new Timestamp(0);
         public static readonly Timestamp MinValue = new Timestamp(long.MinValue);
@@ -19,11 +19,7 @@ namespace Microsoft.Performance.SDK
 
         public long ToNanoseconds => this.nanoseconds;
 
-        public static Timestamp FromNanoseconds(long nanoseconds) => new Timestamp(nanoseconds);
-
         public static TimestampDelta operator -(Timestamp left, Timestamp right) => new TimestampDelta(left.nanoseconds - right.nanoseconds);
-        public static Timestamp operator +(Timestamp left, TimestampDelta right) => new Timestamp(left.nanoseconds + right.ToNanoseconds);
-        public static Timestamp operator -(Timestamp left, TimestampDelta right) => new Timestamp(left.nanoseconds - right.ToNanoseconds);
         public static bool operator ==(Timestamp left, Timestamp right) => left.nanoseconds == right.nanoseconds;
         public static bool operator !=(Timestamp left, Timestamp right) => left.nanoseconds != right.nanoseconds;
         public static bool operator <(Timestamp left, Timestamp right) => left.nanoseconds < right.nanoseconds;
@@ -34,7 +30,6 @@ namespace Microsoft.Performance.SDK
         public static Timestamp Min(Timestamp a, Timestamp b) => a < b ? a : b;
         public static Timestamp Max(Timestamp a, Timestamp b) => a > b ? a : b;
 
-        public int CompareTo(Timestamp other) => this.nanoseconds.CompareTo(other.nanoseconds);
         public bool Equals(Timestamp other) => this.nanoseconds == other.nanoseconds;
         public override bool Equals(object obj) => obj is Timestamp other && this.Equals(other);
         public override int GetHashCode() => this.nanoseconds.GetHashCode();
@@ -42,7 +37,7 @@ namespace Microsoft.Performance.SDK
     }
 
     /// <summary>A span of time, in nanoseconds.</summary>
-    public readonly struct TimestampDelta : IEquatable<TimestampDelta>, IComparable<TimestampDelta>
+    public readonly struct TimestampDelta
     {
         public static readonly TimestampDelta Zero = new TimestampDelta(0);
 
@@ -54,18 +49,6 @@ namespace Microsoft.Performance.SDK
         }
 
         public long ToNanoseconds => this.nanoseconds;
-
-        public static TimestampDelta operator +(TimestampDelta left, TimestampDelta right) => new TimestampDelta(left.nanoseconds + right.nanoseconds);
-        public static TimestampDelta operator -(TimestampDelta left, TimestampDelta right) => new TimestampDelta(left.nanoseconds - right.nanoseconds);
-        public static bool operator ==(TimestampDelta left, TimestampDelta right) => left.nanoseconds == right.nanoseconds;
-        public static bool operator !=(TimestampDelta left, TimestampDelta right) => left.nanoseconds != right.nanoseconds;
-        public static bool operator <(TimestampDelta left, TimestampDelta right) => left.nanoseconds < right.nanoseconds;
-        public static bool operator >(TimestampDelta left, TimestampDelta right) => left.nanoseconds > right.nanoseconds;
-
-        public int CompareTo(TimestampDelta other) => this.nanoseconds.CompareTo(other.nanoseconds);
-        public bool Equals(TimestampDelta other) => this.nanoseconds == other.nanoseconds;
-        public override bool Equals(object obj) => obj is TimestampDelta other && this.Equals(other);
-        public override int GetHashCode() => this.nanoseconds.GetHashCode();
 
         /// <summary>Seconds with nine decimals, invariant.</summary>
         public override string ToString() => FormatSeconds(this.nanoseconds);
