@@ -15,7 +15,7 @@ namespace WpaExporter.Tests
 
     /// <summary>wpaexporter run through <see cref="Program.Main"/>, in a fresh folder holding its traces, profiles and config.</summary>
     [Collection("Console")]
-    public class ProgramTests
+    public partial class ProgramTests
     {
         private const string SyscallsGuid = "{C20C2296-D85F-4227-92BD-F8E7F87A3010}";
         private const string SessionsGuid = "{4CE389E6-252E-43E4-BFFF-55094D49D382}";
