@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Performance.Analyzer;
+using Microsoft.Performance.SDK.Runtime.Discovery;
+using Microsoft.Performance.SDK.Runtime.NetCoreApp.Discovery;
+using Microsoft.Performance.Shell;
 using Xunit;
 
 namespace WpaExporter.Tests
@@ -58,6 +61,24 @@ namespace WpaExporter.Tests
                     "Traces": [ { "Path": "../lost.etl", "ProcessingSource": "XPerf", "Options": ["-tle"], "SysConfig": ["Trace Info"] } ] } ],
                   "OutputFolder": "out", "OutputFormat": "Csv", "Delimiter": ";", "Prefix": "run1_" }
                 """);
+        }
+
+        [Fact]
+        public void PluginLoaderFindsXPerfAndThePluginTablesOnlyWhereTheyAre()
+        {
+            PluginLoader Load(string directory)
+            {
+                var loader = new PluginLoader(x => new SandboxPreloadValidator(x, VersionChecker.Create()));
+                loader.Load(directory);
+                return loader;
+            }
+
+            var xperf = Assert.Single(Load(PluginLoader.DefaultExtensibilityRoot).ProcessingSources);
+
+            Assert.Equal(
+                new[] { "ETW Session Info", "Syscalls", "Trace Info" },
+                xperf.Instance.DataTables.Select(x => x.Name).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Empty(Load(this.folder).ProcessingSources);
         }
 
         [Theory]
