@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Performance.Events;
+using Microsoft.Performance.SDK;
 using Microsoft.Performance.SDK.Processing;
 using Microsoft.Performance.SDK.Runtime;
 using Microsoft.Performance.Shell;
@@ -113,15 +114,17 @@ namespace Microsoft.Performance.Exporter
         }
 
         public override bool TryAddSummaryTables( IDictionary<DataSourceWithOptions, ISet<Guid>> summaryTables ) =>
-            this.tables.All( x => this.DataSourcesFor( x ).All( d => TryAddSummaryTable( summaryTables, d, x.Guid ) ) );
+            this.tables.All( x => this.DataSourcesWithOptions.Where( d => this.IsFrom( x, d ) ).All( d => TryAddSummaryTable( summaryTables, d, x.Guid ) ) );
 
         internal override void Export( WpaExporterController controller, ExportOutputOptions outputOptions )
         {
-            foreach( var table in this.tables )
+            foreach( var dataSource in this.DataSourcesWithOptions )
             {
-                foreach( var dataSource in this.DataSourcesFor( table ) )
+                TimeRange? visibleDomain = null;
+                foreach( var table in this.tables.Where( x => this.IsFrom( x, dataSource ) ) )
                 {
-                    var built = controller.BuildTable( dataSource, table.Guid, controller.GetVisibleDomain( dataSource, this.regionsPath ) );
+                    visibleDomain ??= controller.GetVisibleDomain( dataSource, this.regionsPath );
+                    var built = controller.BuildTable( dataSource, table.Guid, visibleDomain );
                     if( built == null )
                     {
                         WpaEvents.Log.LogErrorAndWriteToConsole( ErrorType.BadProfile, $"{dataSource} has no table {table.Guid} of {this.profilePath}; passed over." );
@@ -137,8 +140,11 @@ namespace Microsoft.Performance.Exporter
 
         public override string ToString() => this.profilePath;
 
-        private IEnumerable<DataSourceWithOptions> DataSourcesFor( ProfileTable table ) =>
-            this.DataSourcesWithOptions.Where( x => table.Slot == null || this.slots[x] == table.Slot );
+        /// <summary>
+        ///     Whether the table comes from the trace: a table with a slot only from the trace in that slot.
+        /// </summary>
+        private bool IsFrom( ProfileTable table, DataSourceWithOptions dataSource ) =>
+            table.Slot == null || this.slots[dataSource] == table.Slot;
 
         private sealed class ProfileTable
         {
