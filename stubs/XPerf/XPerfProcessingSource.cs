@@ -172,12 +172,15 @@ namespace XPerfCustomDataSource
                 throw new InvalidDataException($"{this.path} lost {this.trace.LostEvents} events; use -tle to process it anyway.");
             }
 
-            var events = this.trace.Events.ToArray();
-            for (var i = 1; i < events.Length && !this.options.Contains(XPerfOptions.Ids.TolerateTimeInversions); i++)
+            if (!this.options.Contains(XPerfOptions.Ids.TolerateTimeInversions))
             {
-                if (events[i].Time < events[i - 1].Time)
+                var events = this.trace.Events.ToArray();
+                for (var i = 1; i < events.Length; i++)
                 {
-                    throw new InvalidDataException($"{this.path} has a time inversion at {events[i].Time}s; use -tti to process it anyway.");
+                    if (events[i].Time < events[i - 1].Time)
+                    {
+                        throw new InvalidDataException($"{this.path} has a time inversion at {events[i].Time}s; use -tti to process it anyway.");
+                    }
                 }
             }
 
