@@ -65,7 +65,7 @@ namespace WpaExporter.Tests
 
             Assert.Equal(2, rows.Count);
             AssertCells(rows[0], ("SessionName", "Alpha"), ("LogFileName", @"C:\alpha.etl"), ("MaximumBuffers", "64"),
-                ("BufferSize", "32"), ("MemoryUsage", "2048"), ("EventsLost", "3"), ("BuffersLost", "2"), ("RealTimeBufferLost", "1"),
+                ("BufferSize", "32768"), ("MemoryUsage", "2097152"), ("EventsLost", "3"), ("BuffersLost", "2"), ("RealTimeBufferLost", "1"),
                 ("Start Time", "0.000000010"), ("End Time", "0.000000030"), ("StartThread", "7"), ("StopThread", "9"),
                 ("StartProcess", "app.exe (100)"), ("StopProcess", "logman.exe (200)"),
                 ("StartStack", "ntoskrnl.exe+0x30/ntoskrnl.exe+0x20"));
@@ -75,17 +75,19 @@ namespace WpaExporter.Tests
         [Fact]
         public async Task SyscallTableHasARowPerSyscall()
         {
-            var processor = await Process(SyscallTrace);
+            // Thread 9's syscall is still in progress when the trace ends.
+            var processor = await Process(Lines(SyscallTrace, Enter(90, 9, TraceFiles.U64(0xfffff820)), "mark 100 end"));
 
             var rows = Rows(processor, SyscallTable.TableDescriptor, new TimeRange(new Timestamp(25), new Timestamp(65)));
 
-            Assert.Equal(2, rows.Count);
+            Assert.Equal(3, rows.Count);
             AssertCells(rows[0], ("Thread Id", "7"), ("Process Name", "app.exe (100)"), ("Address", "0xfffff810"),
                 ("Return Value", "0"), ("Duration", "0.000000010"), ("Clipped Duration", "0.000000005"), ("% Duration", "12.5"),
                 ("Function", "ntoskrnl.exe+0x10"), ("Stack", "ntoskrnl.exe+0x30/ntoskrnl.exe+0x20"));
             AssertCells(rows[1], ("Thread Id", "8"), ("Address", "0x401234"), ("Return Value", "3221225477"),
                 ("Duration", "0.000000040"), ("Clipped Duration", "0.000000025"), ("% Duration", "62.5"),
                 ("Function", "app.exe+0x1234"), ("Stack", ""));
+            AssertCells(rows[2], ("Thread Id", "9"), ("Start Time", "0.000000090"), ("End Time", "0.000000100"), ("Duration", "0.000000000"));
         }
 
         [Fact]

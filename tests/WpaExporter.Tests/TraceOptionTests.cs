@@ -90,7 +90,7 @@ namespace WpaExporter.Tests
                 </Region></Regions>
                 """);
             this.WriteFile("marks.etl", "mark 2500 begin\nmark 25000 finish\n" + Trace);
-            this.WriteFile("inverted.etl", Trace + $"\nevent 100 {TraceFiles.SyscallProvider} 0 0 51 1204 0 0000000000000000");
+            this.WriteFile("inverted.etl", Trace + $"\nevent 100 {TraceFiles.SyscallProvider} 0 0 52 1204 0 00000000");
         }
     }
 }

@@ -107,7 +107,22 @@ namespace XPerfSharedExtensions.Syscalls
             return 0;
         }
 
-        protected override int OnDataComplete() { return this.OnDataCompleteCore(); }
+        protected override int OnDataComplete()
+        {
+            // Syscalls still in progress end with the trace.
+            foreach (var syscall in this.syscallsInProgress)
+            {
+                this.ProcessDataElement(new SyscallData
+                {
+                    StartTime = syscall.Value.StartTime,
+                    EndTime = Timestamp.MaxValue,
+                    SyscallAddress = syscall.Value.SyscallAddress,
+                    ThreadId = syscall.Key,
+                });
+            }
+
+            return this.OnDataCompleteCore();
+        }
 
         protected virtual int OnDataCompleteCore() { return 0; }
 

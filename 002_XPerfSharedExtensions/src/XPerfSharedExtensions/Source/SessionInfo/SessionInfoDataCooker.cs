@@ -216,7 +216,7 @@ namespace XPerfSharedExtensions.SessionInfo
 
             var bufferSizeDsr = *(uint*)(pBuffer + cBuffer);
             cBuffer += sizeof(uint);
-            retVal.BufferSize = new Bytes(bufferSizeDsr);
+            retVal.BufferSize = new Bytes(bufferSizeDsr * 1024ul);
 
             var peakBufferCount = *(uint*)(pBuffer + cBuffer);
             cBuffer += sizeof(uint);
