@@ -44,7 +44,7 @@ namespace XPerfCustomDataSource
             var trace = new TraceFile { Path = System.IO.Path.GetFullPath(path) };
             uint pointerSize = 8;
             var lineNumber = 0;
-            foreach (var rawLine in System.Text.Encoding.UTF8.GetString(bytes).Split('\n'))
+            foreach (var rawLine in System.Text.Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF').Split('\n'))
             {
                 lineNumber++;
                 var line = rawLine.Split('#')[0].Trim();

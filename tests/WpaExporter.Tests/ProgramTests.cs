@@ -52,13 +52,15 @@ namespace WpaExporter.Tests
         public ProgramTests()
         {
             this.folder = Path.GetDirectoryName(TraceFiles.Write(Trace));
-            this.WriteFile("lost.etl", "lost 1\n" + Trace);
+            // UTF-8 with a byte-order mark, as Windows tools often write it.
+            File.WriteAllText(this.PathOf("lost.etl"), "lost 1\n" + Trace, System.Text.Encoding.UTF8);
             this.WriteFile("p1.wpaProfile", Profile1);
             this.WriteFile("p2.wpaProfile", Profile($"<Table Guid=\"{SyscallsGuid}\" Preset=\"By Thread\" />"));
             this.WriteFile("bad.wpaProfile", "not a profile");
+            // The processing source is named in another case than its own: both command lines ignore case.
             this.WriteFile("cfg/cfg.json", """
                 { "Profiles": [ { "Profile": "../p1.wpaProfile",
-                    "Traces": [ { "Path": "../lost.etl", "ProcessingSource": "XPerf", "Options": ["-tle"], "SysConfig": ["Trace Info"] } ] } ],
+                    "Traces": [ { "Path": "../lost.etl", "ProcessingSource": "xperf", "Options": ["-tle"], "SysConfig": ["Trace Info"] } ] } ],
                   "OutputFolder": "out", "OutputFormat": "Csv", "Delimiter": ";", "Prefix": "run1_" }
                 """);
         }
@@ -174,6 +176,8 @@ namespace WpaExporter.Tests
         [InlineData("-i trace.etl -profile p1.wpaProfile -delimiter ;;", 1, "The delimiter `;;'", false)]
         [InlineData("-i trace.etl -profile bad.wpaProfile", 1, "Error (BadProfile)", false)]
         [InlineData("-i trace.etl", 2, "Missing required parameters.", false)]
+        [InlineData("-profile p1.wpaProfile -outputfolder out", 2, "Missing required parameters.", false)]
+        [InlineData("-exporterconfig cfg/cfg.json -i trace.etl -profile p1.wpaProfile", 1, "Either a configuration file or a trace/profile combination may be specified, but not both", false)]
         [InlineData("-i missing.etl -profile p1.wpaProfile", 0, "Trace `missing.etl' does not exist.", true)]
         [InlineData("trace.etl -profile p1.wpaProfile -outputformat json", 0, "Unknown output format json", true)]
         [InlineData("trace.etl -profile bad.wpaProfile", 0, "bad.wpaProfile) cannot be parsed", true)]
@@ -209,6 +213,7 @@ namespace WpaExporter.Tests
                   <Column Guid="{Guid.NewGuid()}" Name="eventslost" />
                   <Column Name="No Such Column" />
                 </Table>
+                <Table Guid="{SyscallsGuid}" Preset="Read/Write"><Column Name="Thread Id" /></Table>
                 """));
 
             Assert.Equal(0, this.Run("-i trace.etl -profile p3.wpaProfile -outputfolder out").Code);
@@ -216,6 +221,7 @@ namespace WpaExporter.Tests
             Assert.Equal("Process Name,Process Id,Thread Id,Function,Count,Duration,Clipped Duration,% Duration", this.Lines("out/Syscalls.csv")[0]);
             Assert.Equal("Thread Id,Process Name,Function,Address,Return Value,Start Time,End Time,Duration,Stack", this.Lines("out/Syscalls_By Thread.csv")[0]);
             Assert.Equal(new[] { "SessionName,EventsLost", "\"NT \"\"Kernel\"\"\",3" }, this.Lines("out/ETW Session Info.csv"));
+            Assert.Equal(new[] { "Thread Id", "1204", "1204" }, this.Lines("out/Syscalls_Read_Write.csv"));
         }
 
         private static string SessionPayload(params uint[] counters) =>

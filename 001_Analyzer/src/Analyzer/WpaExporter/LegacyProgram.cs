@@ -280,7 +280,7 @@ namespace Microsoft.Performance.Analyzer
                 try
                 {
                     profilesAndSourceOptions = ExporterConfig
-                    .Load( new Dictionary<string, ProcessingSourceReference> { [xperf.Name] = xperf }, exportConfig )
+                    .Load( new Dictionary<string, ProcessingSourceReference>( StringComparer.OrdinalIgnoreCase ) { [xperf.Name] = xperf }, exportConfig )
                     .FilesByProfile
                     .Select( x => Tuple.Create( x.ProfilePath, x.DataSourcesToOpen.ToArray() ) )
                     .ToArray();

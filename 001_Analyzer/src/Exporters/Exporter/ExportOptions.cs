@@ -52,11 +52,12 @@ namespace Microsoft.Performance.Exporter
 
         /// <summary>
         ///     Writes a table to <c>&lt;OutputDirectory&gt;/&lt;Prefix&gt;&lt;fileName&gt;</c> with the format's extension.
+        ///     A character that a file name can't hold (a path separator) becomes <c>_</c>, so the file stays in the folder.
         /// </summary>
         internal void Write( string fileName, string tableName, IReadOnlyList<string> columns, IEnumerable<string[]> rows )
         {
             Directory.CreateDirectory( this.OutputDirectory );
-            var path = Path.Combine( this.OutputDirectory, this.Prefix + fileName + "." + this.OutputFormat.ToString().ToLowerInvariant() );
+            var path = Path.Combine( this.OutputDirectory, this.Prefix + string.Join( "_", fileName.Split( Path.GetInvalidFileNameChars() ) ) + "." + this.OutputFormat.ToString().ToLowerInvariant() );
             using var writer = new StreamWriter( path );
             this.Write( writer, tableName, columns, rows );
         }

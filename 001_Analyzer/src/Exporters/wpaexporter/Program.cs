@@ -149,6 +149,11 @@ namespace Microsoft.Performance.Analyzer
         WpaExporterOptions.Ids.ExporterConfig,
         out var rawExporterConfigPath ) )
       {
+        if( parsedCommandLine.DataSourcesToOpen.Any() || parsedCommandLine.GeneralOptions.TryGetOptionArguments( CommandLine.MainOptions.Ids.Profile, out _ ) )
+        {
+          throw new ExporterException( ErrorType.UserError, "Either a configuration file or a trace/profile combination may be specified, but not both" );
+        }
+
         var exporterConfigPath = rawExporterConfigPath.Single();
         var exporterConfig = ExporterConfig.Load( processingSourceByName, exporterConfigPath );
         exportContext = CreateExportContext( pluginLoader, exporterConfig, parsedCommandLine );
@@ -167,7 +172,7 @@ namespace Microsoft.Performance.Analyzer
       // We need to let the user know unless they are generating the schema, requesting
       // help, or some other sub scheme that utilizes the wpaexporter.exe command line interface
       var exportDatas = CreateExportDataObjects( pluginLoader, parsedCommandLine );
-      if( !exportDatas.Any() )
+      if( !exportDatas.Any( x => x.DataSourcesWithOptions.Any() ) )
       {
         throw new ExporterException( ErrorType.UserError, 2, "Missing required parameters." );
       }
