@@ -64,9 +64,8 @@ namespace XPerfSharedExtensions.SessionInfo
         public SessionInfoDataCooker()
             : base(XPerfPath.DataCookerId)
         {
-            var temp = new HashSet<Guid>(EnumerableExtensions.AsEnumerableSingleton(new Guid("b675ec37-bdb6-4648-bc92-f3fdc74d3ca2")));
-
-            DataKeys = new ReadOnlyHashSet<Guid>(temp);
+            DataKeys = new ReadOnlyHashSet<Guid>(
+                new HashSet<Guid>(EnumerableExtensions.AsEnumerableSingleton(new Guid("b675ec37-bdb6-4648-bc92-f3fdc74d3ca2"))));
 
             // Initialize collections and data holders.
             sessionsInProgress = new Dictionary<Guid, SessionInfoData>();
@@ -160,7 +159,7 @@ namespace XPerfSharedExtensions.SessionInfo
 
             // cursor for buffer & current position
             var cBuffer = 0;
-            var pBuffer = (byte*)(void*)buffer;
+            var pBuffer = (byte*)buffer;
 
             // session GUID - copy event data
             var sessionGuid = *(Guid*)pBuffer;
@@ -178,9 +177,9 @@ namespace XPerfSharedExtensions.SessionInfo
             {
                 return retVal;
             }
-            var sessionSameLength = (sessionName.Length + 1) * sizeof(char);
-            cBuffer += sessionSameLength;
-            offset += sessionSameLength;
+            var sessionNameLength = (sessionName.Length + 1) * sizeof(char);
+            cBuffer += sessionNameLength;
+            offset += sessionNameLength;
 
             // check for event data corruption - copied past the end of the buffer
             if (bufferSize <= offset)
@@ -214,9 +213,9 @@ namespace XPerfSharedExtensions.SessionInfo
             cBuffer += sizeof(uint);
             retVal.MaximumBuffers = maximumBuffers;
 
-            var bufferSizeDsr = *(uint*)(pBuffer + cBuffer);
+            var bufferSizeInKilobytes = *(uint*)(pBuffer + cBuffer);
             cBuffer += sizeof(uint);
-            retVal.BufferSize = new Bytes(bufferSizeDsr * 1024ul);
+            retVal.BufferSize = new Bytes(bufferSizeInKilobytes * 1024ul);
 
             var peakBufferCount = *(uint*)(pBuffer + cBuffer);
             cBuffer += sizeof(uint);
@@ -365,7 +364,7 @@ namespace XPerfSharedExtensions.SessionInfo
         /// <inheritdoc/>
         protected override int OnSessionConnect(ISession session)
         {
-            ProcessInfoSource = session.QueryService<IProcessInfoSource>((QueryServiceFlags)0);
+            ProcessInfoSource = session.QueryService<IProcessInfoSource>(QueryServiceFlags.None);
             return 0;
         }
 
@@ -399,6 +398,6 @@ namespace XPerfSharedExtensions.SessionInfo
         /// Gets the path identifying this data cooker.
         /// </summary>
         public static DataCookerPath XPerfPath { get; } =
-            DataCookerPath.ForSource("Microsoft.XPerf", "ETWSessionInfo");
+            DataCookerPath.ForSource("Microsoft.XPerf", CookerId);
     }
 }

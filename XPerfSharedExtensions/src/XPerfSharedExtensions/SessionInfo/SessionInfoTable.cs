@@ -441,7 +441,7 @@ namespace XPerfSharedExtensions.SessionInfo
                             process,
                             modernInfo));
 
-            var rowCountBuilderWithColumn = tableBuilder.SetRowCount(((int)sessionData.Count))
+            tableBuilder.SetRowCount(((int)sessionData.Count))
                 .AddColumn(sessionNamePreset, SessionName)
                 .AddColumn(startThreadPreset, StartThread)
                 .AddColumn(stopThreadPreset, StopThread)

@@ -65,7 +65,6 @@ namespace XPerfSharedExtensions.Syscalls
             {
                 case PerfInfoEnterId:
                     var threadId = this.GetThreadId(ref eventRecord);
-                    this.syscallsInProgress.TryGetValue(threadId, out var _);
 
                     var result = this.ParseEnterEvent(cursor, bufferSize, buffer, out ulong syscallAddress);
                     if (result != 0) return result;
@@ -81,21 +80,19 @@ namespace XPerfSharedExtensions.Syscalls
                     result = this.ParseExitEvent(cursor, bufferSize, buffer, out uint resultCode);
                     if (result != 0) return result;
 
-                    var threadId2 = this.GetThreadId(ref eventRecord);
-                    if (this.syscallsInProgress.TryGetValue(threadId2, out var syscall))
+                    threadId = this.GetThreadId(ref eventRecord);
+                    if (this.syscallsInProgress.TryGetValue(threadId, out var syscall))
                     {
-                        var endTime = CursorHelpers.GetCurrentTimeStamp(cursor);
-
                         this.ProcessDataElement(new SyscallData
                         {
                             StartTime = syscall.StartTime,
-                            EndTime = endTime,
+                            EndTime = CursorHelpers.GetCurrentTimeStamp(cursor),
                             SyscallAddress = syscall.SyscallAddress,
                             ReturnValue = resultCode,
-                            ThreadId = threadId2,
+                            ThreadId = threadId,
                         });
 
-                        this.syscallsInProgress.Remove(threadId2);
+                        this.syscallsInProgress.Remove(threadId);
                     }
 
                     break;
@@ -156,13 +153,11 @@ namespace XPerfSharedExtensions.Syscalls
                     switch (pointerSize)
                     {
                         case 4:
-                            var address32 = *(uint*)buffer;
-                            address = address32;
+                            address = *(uint*)buffer;
                             break;
 
                         case 8:
-                            var address64 = *(long*)buffer;
-                            address = (ulong)address64;
+                            address = (ulong)*(long*)buffer;
                             break;
                     }
 

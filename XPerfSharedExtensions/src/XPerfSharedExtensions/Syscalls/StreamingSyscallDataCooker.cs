@@ -11,7 +11,7 @@ namespace XPerfSharedExtensions.Syscalls
     public class StreamingSyscallDataCooker : BaseSyscallDataCooker
     {
         public const string CookerId = "StreamingSyscalls";
-        public static DataCookerPath XPerfPath { get; } = DataCookerPath.ForSource("Microsoft.XPerf", "StreamingSyscalls");
+        public static DataCookerPath XPerfPath { get; } = DataCookerPath.ForSource("Microsoft.XPerf", CookerId);
 
         [DataOutput]
         public StreamingData<SyscallData> SyscallStream { get; } = new StreamingData<SyscallData>();

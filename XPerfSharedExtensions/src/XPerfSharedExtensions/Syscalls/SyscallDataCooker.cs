@@ -11,7 +11,7 @@ namespace XPerfSharedExtensions.Syscalls
     public class SyscallDataCooker : BaseSyscallDataCooker, ISyscallData
     {
         public const string CookerId = "Syscalls";
-        public static DataCookerPath XPerfPath { get; } = DataCookerPath.ForSource("Microsoft.XPerf", "Syscalls");
+        public static DataCookerPath XPerfPath { get; } = DataCookerPath.ForSource("Microsoft.XPerf", CookerId);
 
         [DataOutput]
         public ProcessedEventData<SyscallData> Syscalls { get; } = new ProcessedEventData<SyscallData>();

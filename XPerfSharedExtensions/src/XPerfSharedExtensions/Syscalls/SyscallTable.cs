@@ -363,9 +363,9 @@ namespace XPerfSharedExtensions.Syscalls
 
         private struct ReduceTimeSinceLastDiff : IFunc<int, Timestamp, Timestamp, TimestampDelta>
         {
-            public TimestampDelta Invoke(int value, Timestamp timeSinceLast1, Timestamp timeSinceLast2)
+            public TimestampDelta Invoke(int value, Timestamp endTime, Timestamp startTime)
             {
-                return timeSinceLast1 - timeSinceLast2;
+                return endTime - startTime;
             }
         }
     }
