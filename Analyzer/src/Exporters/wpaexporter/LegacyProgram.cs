@@ -240,14 +240,14 @@ namespace Microsoft.Performance.Analyzer
             {
                 if( optionInstances.Any( oi => oi.Id == WpaExporterOptions.Ids.MetadataTables ) )
                 {
-                    IEnumerable<string> metadataTableNamesFile = optionInstances.First( oi => oi.Id == WpaExporterOptions.Ids.MetadataTables ).Arguments;
+                    IEnumerable<string> metadataTableNames = optionInstances.First( oi => oi.Id == WpaExporterOptions.Ids.MetadataTables ).Arguments;
 
-                    if( metadataTableNamesFile.Any( path => string.IsNullOrWhiteSpace( path ) ) )
+                    if( metadataTableNames.Any( name => string.IsNullOrWhiteSpace( name ) ) )
                     {
                         helpMode = true;
                     }
 
-                    dataToExport.Add( new SysConfigExportData( pluginLoader.ProcessingSources, traces, metadataTableNamesFile.ToArray() ) );
+                    dataToExport.Add( new SysConfigExportData( pluginLoader.ProcessingSources, traces, metadataTableNames.ToArray() ) );
                 }
             }
 
@@ -260,7 +260,7 @@ namespace Microsoft.Performance.Analyzer
                 }
                 catch( Exception ex )
                 {
-                    WpaEvents.Log.LogErrorAndWriteToConsole( ErrorType.BadProfile, $"{string.Format( CultureInfo.InvariantCulture, "Profile ({0}) cannot be parsed:\n{1}\n", profilePath, ex.Message )}" );
+                    WpaEvents.Log.LogErrorAndWriteToConsole( ErrorType.BadProfile, string.Format( CultureInfo.InvariantCulture, "Profile ({0}) cannot be parsed:\n{1}\n", profilePath, ex.Message ) );
                     helpMode = true;
                     CommandLineErrorEventWritten = true;
                     return false;
@@ -483,7 +483,7 @@ namespace Microsoft.Performance.Analyzer
                 }
                 catch( Exception ex )
                 {
-                    WpaEvents.Log.LogErrorAndWriteToConsole( ErrorType.FileSystemFailure, $"{string.Format( CultureInfo.InvariantCulture, "Failed to create output folder '{0}' \n {1}", outputFolder, ex.Message )}" );
+                    WpaEvents.Log.LogErrorAndWriteToConsole( ErrorType.FileSystemFailure, string.Format( CultureInfo.InvariantCulture, "Failed to create output folder '{0}' \n {1}", outputFolder, ex.Message ) );
                     return false;
                 }
             }
