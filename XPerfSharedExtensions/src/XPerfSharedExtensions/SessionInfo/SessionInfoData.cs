@@ -21,7 +21,7 @@ namespace XPerfSharedExtensions.SessionInfo
         /// (EVENT_TRACE_FILE_MODE_APPEND), New file, real-time 
         /// (EVENT_TRACE_REAL_TIME_MODE), Sequential 
         /// (EVENT_TRACE_FILE_MODE_SEQUENTIAL), delay open 
-        /// (EVENT_TRACE_DELAY_OPEN_FILE_MODE), prealocate 
+        /// (EVENT_TRACE_DELAY_OPEN_FILE_MODE), preallocate 
         /// (EVENT_TRACE_FILE_MODE_PREALLOCATE), private in-memory 
         /// (EVENT_TRACE_PRIVATE_IN_PROC), event tracing private 
         /// (EVENT_TRACE_INDEPENDENT_SESSION_MODE)
@@ -60,12 +60,12 @@ namespace XPerfSharedExtensions.SessionInfo
         public uint PeakBufferCount;
 
         /// <summary>
-        /// The current number of alloceted buffers.
+        /// The current number of allocated buffers.
         /// </summary>
         public uint CurrentBuffersCount;
 
         /// <summary>
-        /// The minimum number of buffers in the buffer pool. Additional buffers are 
+        /// The minimum number of buffers in the buffer pool. Additional buffers
         /// are allocated if the trace session requires more buffers.
         /// </summary>
         public uint FlushThreshold;
