@@ -178,11 +178,11 @@ namespace WpaExporter.Tests
         [InlineData("-i trace.etl", 2, "Missing required parameters.", false)]
         [InlineData("-profile p1.wpaProfile -outputfolder out", 2, "Missing required parameters.", false)]
         [InlineData("-exporterconfig cfg/cfg.json -i trace.etl -profile p1.wpaProfile", 1, "Either a configuration file or a trace/profile combination may be specified, but not both", false)]
-        [InlineData("-i missing.etl -profile p1.wpaProfile", 0, "Trace `missing.etl' does not exist.", true)]
-        [InlineData("trace.etl -profile p1.wpaProfile -outputformat json", 0, "Unknown output format json", true)]
-        [InlineData("trace.etl -profile bad.wpaProfile", 0, "bad.wpaProfile) cannot be parsed", true)]
-        [InlineData("-exporterconfig cfg/cfg.json trace.etl -profile p1.wpaProfile", 0, "Either a configuration file or a trace/profile combination may be specified, but not both", true)]
-        [InlineData("trace.etl", 0, "No data to export was specified", true)]
+        [InlineData("-i missing.etl -profile p1.wpaProfile", 1, "Trace `missing.etl' does not exist.", true)]
+        [InlineData("trace.etl -profile p1.wpaProfile -outputformat json", 1, "Unknown output format json", true)]
+        [InlineData("trace.etl -profile bad.wpaProfile", 1, "bad.wpaProfile) cannot be parsed", true)]
+        [InlineData("-exporterconfig cfg/cfg.json trace.etl -profile p1.wpaProfile", 1, "Either a configuration file or a trace/profile combination may be specified, but not both", true)]
+        [InlineData("trace.etl", 1, "No data to export was specified", true)]
         public void ErrorIsWrittenToStandardErrorWithTheHelpOrAnExitCode(string line, int exitCode, string message, bool help)
         {
             var (code, output, error) = this.Run(line);

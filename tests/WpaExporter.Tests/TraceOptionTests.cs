@@ -64,7 +64,7 @@ namespace WpaExporter.Tests
         {
             var (code, output, error) = this.Run($"-i trace.etl {option} -profile p1.wpaProfile -outputfolder out");
 
-            Assert.Equal((0, true), (code, output.Contains("Usage:")));
+            Assert.Equal((1, true), (code, output.Contains("Usage:")));
             Assert.Equal(2, error.Split(message).Length - 1);
             Assert.False(System.IO.Directory.Exists(this.PathOf("out")));
         }

@@ -359,7 +359,7 @@ namespace Microsoft.Performance.Analyzer
                     WpaEvents.Log.LogError( ErrorType.CommandLineError, string.Empty );
                 }
                 ShowLegacyHelp();
-                return 0;
+                return args.Length == 0 || optionInstances?.Any( oi => oi.Id == CommandLine.MainOptions.Ids.Help ) == true ? 0 : 1;
             }
 
             Func<WpaApplication, bool> WpaApplicationPreOpen = ( wpaApplication ) =>
