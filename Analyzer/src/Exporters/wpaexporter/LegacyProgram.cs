@@ -35,6 +35,7 @@ namespace Microsoft.Performance.Analyzer
             OptionInstance[] optionInstances = System.Array.Empty<OptionInstance>();
 
             bool helpMode = false;
+            bool helpRequested = false;
             bool CommandLineErrorEventWritten = false;
 
             var traces = System.Array.Empty<DataSourceWithOptions>();
@@ -42,6 +43,7 @@ namespace Microsoft.Performance.Analyzer
             if( args.Length == 0 )
             {
                 helpMode = true;
+                helpRequested = true;
             }
             else
             {
@@ -55,7 +57,8 @@ namespace Microsoft.Performance.Analyzer
 
             if( !helpMode )
             {
-                helpMode = optionInstances.Any( oi => oi.Id == CommandLine.MainOptions.Ids.Help );
+                helpRequested = optionInstances.Any( oi => oi.Id == CommandLine.MainOptions.Ids.Help );
+                helpMode = helpRequested;
             }
 
             if( !helpMode )
@@ -359,7 +362,7 @@ namespace Microsoft.Performance.Analyzer
                     WpaEvents.Log.LogError( ErrorType.CommandLineError, string.Empty );
                 }
                 ShowLegacyHelp();
-                return args.Length == 0 || optionInstances?.Any( oi => oi.Id == CommandLine.MainOptions.Ids.Help ) == true ? 0 : 1;
+                return helpRequested ? 0 : 1;
             }
 
             Func<WpaApplication, bool> WpaApplicationPreOpen = ( wpaApplication ) =>
